@@ -140,25 +140,6 @@ namespace SharepointOnlineDestination
             return results;
         }
 
-        public override void OnInputPathAttached(int inputID)
-        {
-            IDTSInput100 input = ComponentMetaData.InputCollection.GetObjectByID(inputID);
-
-
-
-            IDTSVirtualInput100 dtsVirtualInput = input.GetVirtualInput();
-
-            foreach (IDTSVirtualInputColumn100 vColumn in dtsVirtualInput.VirtualInputColumnCollection)
-            {
-                // For each column, set the usage type to DT_READONLY
-                SetUsageType(inputID, dtsVirtualInput, vColumn.LineageID, DTSUsageType.UT_READONLY);
-            }
-            input.ExternalMetadataColumnCollection.RemoveAll();
-            if (_existingColumnData == null)
-                _existingColumnData = new Dictionary<string, string>();
-
-            LoadDataSourceInformation(_existingColumnData);
-        }
         public override void PreExecute()
         {
             base.PreExecute();
