@@ -213,7 +213,7 @@ namespace Microsoft.SqlServer.Dts.Pipeline.Wrapper
 
         public IDTSVirtualInput100 GetVirtualInput() => new IDTSVirtualInput100
         {
-            VirtualInputColumnCollection = AttachedOutput.OutputColumnCollection.Select(c => new IDTSVirtualInputColumn100 { LineageID = c.LineageID }).ToList()
+            VirtualInputColumnCollection = (AttachedOutput?.OutputColumnCollection ?? new IDTSOutputColumnCollection100()).Select(c => new IDTSVirtualInputColumn100 { LineageID = c.LineageID }).ToList()
         };
     }
 
