@@ -128,7 +128,6 @@ namespace Microsoft.SharePoint.Client
                     context.Save();
                 }
                 user.Id = (int)data["Id"];
-                user.LoginName = (string)data["LoginName"];
                 user.Title = (string)data["Title"];
             });
             return user;
@@ -138,7 +137,6 @@ namespace Microsoft.SharePoint.Client
     public class User
     {
         public int Id { get; set; }
-        public string LoginName { get; set; }
         public string Title { get; set; }
     }
 
