@@ -25,7 +25,7 @@ namespace SharepointOnlineExample
                 if (args.Length == 6 && args[0] == "export")
                     return Export(args.Skip(1).ToArray(), output, error);
                 if (args.Length == 7 && args[0] == "import")
-                    return Import(args.Skip(1).Take(5).ToArray(), File.ReadAllLines(args[6]), output, error);
+                    return Import(args.Skip(1).Take(5).ToArray(), CsvRecords(File.ReadAllText(args[6])), output, error);
                 error.WriteLine("usage: export <Server> <User> <Password> <List name> <ReadOnly Columns>");
                 error.WriteLine("       import <Server> <User> <Password> <List name> <OperationType> <csv file>");
             }
@@ -115,7 +115,29 @@ namespace SharepointOnlineExample
             return text != null && text.IndexOfAny(new[] { ',', '"', '\n' }) >= 0 ? "\"" + text.Replace("\"", "\"\"") + "\"" : text;
         }
 
-        // the cells of one CSV line; an empty cell is a null
+        // the records of a CSV text; a quoted cell may hold line breaks
+        static string[] CsvRecords(string text)
+        {
+            List<string> records = new List<string>();
+            StringBuilder record = new StringBuilder();
+            bool quoted = false;
+            foreach (char c in text)
+            {
+                if (c == '"')
+                    quoted = !quoted;
+                if (c == '\n' && !quoted)
+                {
+                    records.Add(record.ToString().TrimEnd('\r'));
+                    record.Clear();
+                }
+                else
+                    record.Append(c);
+            }
+            records.Add(record.ToString());
+            return records.ToArray();
+        }
+
+        // the cells of one CSV record; an empty cell is a null
         static List<string> ParseCsvLine(string line)
         {
             List<string> cells = new List<string>();

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using Microsoft.SqlServer.Dts.Pipeline;
 using Microsoft.SqlServer.Dts.Pipeline.Wrapper;
 using SharepointOnlineExample;
 using Xunit;
@@ -22,12 +23,38 @@ namespace SharepointOnline.Tests
         public void InputColumnsMapToTheListColumns()
         {
             var destination = Program.Provide(new SharepointOnlineDestination.SharepointOnlineDestination(), new[] { Server, "alice@contoso.com", "secret", "Tasks", "Insert-Update" });
-            IDTSInput100 input = Program.Attach(destination, Program.UpstreamOutput("Title,Assigned To,Colour"));
+            IDTSInput100 input = Program.Attach(destination, Program.UpstreamOutput("Title,Assigned To,Due"));
             Assert.Equal(DTSValidationStatus.VS_ISVALID, destination.Validate());
 
             var external = input.ExternalMetadataColumnCollection.ToDictionary(c => c.Name, c => c.ID);
             Assert.Equal(new[] { "ID", "Title", "Hours", "Priority", "Done", "Due Date", "Assigned To", "Reviewers", "Link", "Category", "Tags" }, external.Keys);
             Assert.Equal(new[] { external["Title"], external["Assigned To"], 0 }, input.InputColumnCollection.Select(c => c.ExternalMetadataColumnID));
+
+            // a list column renamed keeps its name through a refresh, and maps the input column of that name
+            input.ExternalMetadataColumnCollection.Single(c => c.Name == "Due Date").Name = "Due";
+            destination.ComponentMetaData.CustomPropertyCollection[2].Value = "secret2";
+            Assert.Equal(DTSValidationStatus.VS_ISVALID, destination.Validate());
+            Assert.Equal(input.ExternalMetadataColumnCollection.Single(c => c.Name == "Due").ID, input.InputColumnCollection.Last().ExternalMetadataColumnID);
+        }
+
+        [Fact]
+        public void InputReadsItsOwnBufferColumns()
+        {
+            var destination = Program.Provide(new SharepointOnlineDestination.SharepointOnlineDestination(), new[] { Server, "alice@contoso.com", "secret", "Tasks", "Insert-Update" });
+            IDTSOutput100 upstream = Program.UpstreamOutput("Colour,Title");
+            IDTSInput100 input = Program.Attach(destination, upstream);
+            Assert.Equal(DTSValidationStatus.VS_ISVALID, destination.Validate());
+
+            // the designer leaves Colour out of the input; the buffer still holds it, before Title
+            input.InputColumnCollection.RemoveAll();
+            destination.SetUsageType(input.ID, input.GetVirtualInput(), upstream.OutputColumnCollection[1].LineageID, DTSUsageType.UT_READONLY).ExternalMetadataColumnID =
+                input.ExternalMetadataColumnCollection.Single(c => c.Name == "Title").ID;
+            PipelineBuffer buffer = new PipelineBuffer(2);
+            buffer.Rows.Add(new object[] { "Green", "Water plants" });
+            destination.PreExecute();
+            destination.ProcessInput(input.ID, buffer);
+
+            Assert.Equal("4,Water plants,,,,,,,,,", Export()[4]);
         }
 
         [Fact]
@@ -57,6 +84,7 @@ namespace SharepointOnline.Tests
         public void ImportDeletesTheItemsOfTheIDs()
         {
             Assert.Equal(0, Import("Delete", Sample("delete.csv")).Code);
+            Assert.Equal(0, Import("Delete", Csv("ID,Title\n99,Unknown\n,No ID\n")).Code);
 
             Assert.Equal(new[] { "1", "2" }, Export().Skip(1).Select(line => line.Split(',')[0]));
         }
@@ -68,6 +96,31 @@ namespace SharepointOnline.Tests
 
             Assert.Equal("4,Water plants,,,,,Carol White:12,,,,", Export()[4]);
             Assert.DoesNotContain("Colour", File.ReadAllText(SiteFile));
+        }
+
+        [Fact]
+        public void UrlWithoutDescriptionIsInserted()
+        {
+            Assert.Equal(0, Import("Insert-Update", Csv("Title,Link\nWater plants,https://contoso.example/water\n")).Code);
+
+            Assert.Equal("4,Water plants,,,,,,,https://contoso.example/water:D:,,", Export()[4]);
+        }
+
+        [Fact]
+        public void FieldsOfOneTitleGetTheirOwnColumns()
+        {
+            File.WriteAllText(SiteFile, MeetingsSite);
+
+            Assert.Equal(0, Run("import", Server, "alice@contoso.com", "secret", "Meetings", "Insert-Update", Csv("ID,Note (Note0)\n1,changed\n")).Code);
+            Assert.Equal("1,first,changed", Export("No", "Meetings")[1]);
+        }
+
+        [Fact]
+        public void QuotedCellSpansLines()
+        {
+            Assert.Equal((0, "1 rows sent\n", ""), Import("Insert-Update", Csv("Title,Hours\r\n\"Two\nlines\",2\r\n")));
+
+            Assert.EndsWith("\n4,\"Two\nlines\",2,,,,,,,,", string.Join("\n", Export()));
         }
 
         [Fact]

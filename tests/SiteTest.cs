@@ -12,6 +12,11 @@ namespace SharepointOnline.Tests
     public abstract class SiteTest : IDisposable
     {
         protected const string Server = "https://contoso.sharepoint.com";
+
+        // a list with two fields of one title
+        protected const string MeetingsSite = "{ \"Users\": [], \"Lists\": [ { \"Title\": \"Meetings\", \"Fields\": [ { \"InternalName\": \"ID\", \"Title\": \"ID\", \"TypeAsString\": \"Counter\", \"ReadOnlyField\": true }, "
+            + "{ \"InternalName\": \"Note\", \"Title\": \"Note\", \"TypeAsString\": \"Text\" }, { \"InternalName\": \"Note0\", \"Title\": \"Note\", \"TypeAsString\": \"Note\" } ], "
+            + "\"Items\": [ { \"ID\": 1, \"Note\": \"first\", \"Note0\": \"second\" } ] } ] }";
         protected readonly string folder = Directory.CreateTempSubdirectory().FullName;
 
         protected SiteTest()
@@ -32,9 +37,9 @@ namespace SharepointOnline.Tests
             return (code, output.ToString(), error.ToString());
         }
 
-        protected static string[] Export(string readOnlyColumns = "No")
+        protected static string[] Export(string readOnlyColumns = "No", string listName = "Tasks")
         {
-            var result = Run("export", Server, "alice@contoso.com", "secret", "Tasks", readOnlyColumns);
+            var result = Run("export", Server, "alice@contoso.com", "secret", listName, readOnlyColumns);
             Assert.Equal(0, result.Code);
             return result.Output.TrimEnd('\n').Split('\n');
         }

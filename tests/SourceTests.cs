@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using System.Linq;
+using Microsoft.SqlServer.Dts.Pipeline;
 using Microsoft.SqlServer.Dts.Pipeline.Wrapper;
 using Microsoft.SqlServer.Dts.Runtime.Wrapper;
 using SharepointOnlineExample;
@@ -45,6 +48,32 @@ namespace SharepointOnline.Tests
                 Assert.Equal(DataType.DT_WSTR, columns[name].DataType);
                 Assert.Equal(4000, columns[name].Length);
             });
+        }
+
+        [Fact]
+        public void RefreshKeepsColumnNamesAndValues()
+        {
+            var source = Program.Provide(new SharepointOnlineSource.SharepointOnlineSource(), new[] { Server, "alice@contoso.com", "secret", "Tasks", "Yes" });
+            Assert.Equal(DTSValidationStatus.VS_ISVALID, source.Validate());
+            IDTSOutput100 output = source.ComponentMetaData.OutputCollection[0];
+            output.OutputColumnCollection.Single(c => c.Name == "Due Date").Name = "Due";
+            source.ComponentMetaData.CustomPropertyCollection[2].Value = "secret2";
+            Assert.Equal(DTSValidationStatus.VS_ISVALID, source.Validate());
+
+            PipelineBuffer buffer = new PipelineBuffer(output.OutputColumnCollection.Count);
+            source.PreExecute();
+            source.PrimeOutput(1, new[] { output.ID }, new[] { buffer });
+            var first = output.OutputColumnCollection.Zip(buffer.Rows[0]).ToDictionary(p => p.First.Name, p => p.Second);
+            Assert.Equal(new DateTime(2026, 1, 15, 9, 0, 0), first["Due"]);
+            Assert.Equal("Alice Smith:7", first["Created By"]);
+        }
+
+        [Fact]
+        public void FieldsOfOneTitleGetTheirOwnColumns()
+        {
+            File.WriteAllText(SiteFile, MeetingsSite);
+
+            Assert.Equal(new[] { "ID,Note (Note),Note (Note0)", "1,first,second" }, Export("No", "Meetings"));
         }
 
         [Theory]

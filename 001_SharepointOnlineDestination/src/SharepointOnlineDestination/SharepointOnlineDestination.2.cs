@@ -216,14 +216,16 @@ namespace SharepointOnlineDestination
                 User ownr = null;
                 for (int col = 0; col < inputcount; col++)
                 {
-                    if (!buffer.IsNull(col) && inputs[col].ExternalMetadataColumnID != 0 && buffer[col] != null)
+                    // the buffer column of the input column, from the lookup built in PreExecute
+                    int bufferCol = inputs[col].ExternalMetadataColumnID != 0 ? _bufferLookup[(string)exinputs.Single(column => column.ID == inputs[col].ExternalMetadataColumnID).CustomPropertyCollection["Id"].Value] : -1;
+                    if (bufferCol != -1 && !buffer.IsNull(bufferCol) && buffer[bufferCol] != null)
                     {
                         
 
                             if (exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description.ToUpper() == "ID")
                             {
                                 int temparr = 0;
-                                Int32.TryParse(buffer[col].ToString(), out temparr);
+                                Int32.TryParse(buffer[bufferCol].ToString(), out temparr);
                                 tempid = temparr;
                             }
                             else if (opType.ToUpper() != "DELETE")
@@ -233,21 +235,21 @@ namespace SharepointOnlineDestination
                             if (sList.Fields.Where(field => field.InternalName == exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description).Single().TypeAsString == "User"
                                 || sList.Fields.Where(field => field.InternalName == exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description).Single().TypeAsString == "UserMulti")
                             {
-                                string[] usatgin = buffer[col].ToString().Split(':');
+                                string[] usatgin = buffer[bufferCol].ToString().Split(':');
                                 ownr = cont.Web.EnsureUser(usatgin[0]);
                                 oListItem[exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description] = ownr;
                             }
                             else if (sList.Fields.Where(field => field.InternalName == exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description).Single().TypeAsString.ToUpper() == "URL")
                             {
-                                string[] val = buffer[col].ToString().Split(new string[] { ":D:" }, StringSplitOptions.RemoveEmptyEntries);
+                                string[] val = buffer[bufferCol].ToString().Split(new string[] { ":D:" }, StringSplitOptions.RemoveEmptyEntries);
                                 FieldUrlValue fieldUrlValue = new FieldUrlValue();
                                 fieldUrlValue.Url = val[0];
-                                fieldUrlValue.Description = val[1];
+                                fieldUrlValue.Description = val.Length > 1 ? val[1] : null;
                                 oListItem[exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description] = fieldUrlValue;
                             }
                             else
                             {
-                                oListItem[exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description] = buffer[col];
+                                oListItem[exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description] = buffer[bufferCol];
                             }
                         }
                     }
@@ -268,12 +270,12 @@ namespace SharepointOnlineDestination
                 {
 
                 }
-                if (itm == null)
+                if (itm == null && opType.ToUpper() != "DELETE")
                 {
                     oListItem.Update();
                     cont.ExecuteQuery();
                 }
-                else
+                else if (itm != null)
                 {
                     if (opType.ToUpper() == "DELETE")
                     {
@@ -360,7 +362,7 @@ namespace SharepointOnlineDestination
                 List<Field> fields = getaccessiblecolumns(sharepointUrl, username, password, listName);
 
                 var duplicates = from f in fields
-                                 group f by f.InternalName into g
+                                 group f by f.Title into g
                                  where g.Count() > 1
                                  select g.Key;
 
@@ -375,15 +377,15 @@ namespace SharepointOnlineDestination
                         // append and update data with columnName
                         metaData.Name = existingField[(string)field.InternalName];
                     }
-                    else if (!duplicates.Contains(field.InternalName))
+                    else if (!duplicates.Contains(field.Title))
                     {
                         // append with column Name
                         metaData.Name = field.Title;
                     }
                     else
                     {
-                        // append with the index
-                        metaData.Name = field.InternalName + " (" + field.InternalName + ")";
+                        // append with the internal name
+                        metaData.Name = field.Title + " (" + field.InternalName + ")";
                     }
 
                     metaData.Description = field.InternalName;
@@ -410,7 +412,7 @@ namespace SharepointOnlineDestination
                     IDTSCustomProperty100 customProperty = metaData.CustomPropertyCollection.New();
                     customProperty.Name = "Id";
                     customProperty.Description = "SharePoint ID";
-                    customProperty.Value = (string)field.Title;
+                    customProperty.Value = (string)field.InternalName;
                     IDTSInputColumn100 col;
                     try
                     {

@@ -248,8 +248,8 @@ namespace SharepointOnlineDestination
                                      let columnName = columns.Name
                                      select new
                                      {
-                                         SpColName = columnName,
-                                         ColumnName = (string)columns.CustomPropertyCollection["Id"].Value
+                                         SpColName = (string)columns.CustomPropertyCollection["Id"].Value,
+                                         ColumnName = columnName
                                      });
 
                 _existingColumnData = metaDataInput.ToDictionary(a => a.SpColName, a => a.ColumnName);
@@ -314,14 +314,16 @@ namespace SharepointOnlineDestination
 
                 for (int col = 0; col < inputColumns; col++)
                 {
-                    if (!buffer.IsNull(col))
+                    // the buffer column of the input column, from the lookup built in PreExecute
+                    int bufferCol = inputs[col].ExternalMetadataColumnID != 0 ? _bufferLookup[(string)exinputs.Single(column => column.ID == inputs[col].ExternalMetadataColumnID).CustomPropertyCollection["Id"].Value] : -1;
+                    if (bufferCol != -1 && !buffer.IsNull(bufferCol))
                     {
-                        if (inputs[col].ExternalMetadataColumnID != 0 && buffer[col] != null)
+                        if (inputs[col].ExternalMetadataColumnID != 0 && buffer[bufferCol] != null)
                         {
                             if (exinputs.Single(column => column.ID == inputs[col].ExternalMetadataColumnID).Description.ToUpper() == "ID")
                             {
                                 var aid = 0;
-                                int.TryParse(buffer[col].ToString(), out aid);
+                                int.TryParse(buffer[bufferCol].ToString(), out aid);
                                 tempid = aid;
                             }
                             else if (operationType.ToUpper() == "DELETE")
@@ -332,7 +334,7 @@ namespace SharepointOnlineDestination
                                 || lst.Fields.Where(field => field.InternalName == (exinputs.Single(column => column.ID == inputs[col].ExternalMetadataColumnID).Description)).Single().TypeAsString == "UserMulti")
                             {
 
-                                var userString= buffer[col].ToString().Split(':');
+                                var userString= buffer[bufferCol].ToString().Split(':');
 
                                 newUser = cont.Web.EnsureUser(userString[0]);
 
@@ -341,19 +343,19 @@ namespace SharepointOnlineDestination
                             }
                             else if (lst.Fields.Where(field => field.InternalName == (exinputs.Single(column => column.ID == inputs[col].ExternalMetadataColumnID).Description)).Single().TypeAsString.ToUpper() == "URL")
                             {
-                                var userString = buffer[col].ToString().Split(new string[] { ":D:" }, StringSplitOptions.RemoveEmptyEntries);
+                                var userString = buffer[bufferCol].ToString().Split(new string[] { ":D:" }, StringSplitOptions.RemoveEmptyEntries);
 
                                 var urlobj = new FieldUrlValue();
 
                                 urlobj.Url = userString[0];
 
-                                urlobj.Description = userString[1];
+                                urlobj.Description = userString.Length > 1 ? userString[1] : null;
 
                                 newItem[exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description] = urlobj;
                             }
                             else
                             {
-                                newItem[exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description] = buffer[col];
+                                newItem[exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description] = buffer[bufferCol];
                             }
                         }
                     }
@@ -372,12 +374,12 @@ namespace SharepointOnlineDestination
                 catch (Exception ex) { }
                 
 
-                if (listItem == null)
+                if (listItem == null && operationType.ToUpper() != "DELETE")
                 {
                     newItem.Update();
                     cont.ExecuteQuery();
                 }
-                else
+                else if (listItem != null)
                 {
                     if (operationType.ToUpper() == "DELETE")
                     {
@@ -454,17 +456,17 @@ namespace SharepointOnlineDestination
             try
             {
                 var list = getaccessiblecolumns(sharepointUrl, username, password, listName);
-                var dupes = list.GroupBy(n => n.InternalName).Where(g => g.Count() > 1).Select(g => g.Key);
+                var dupes = list.GroupBy(n => n.Title).Where(g => g.Count() > 1).Select(g => g.Key);
 
                 foreach (var field in list)
                 {
                     IDTSExternalMetadataColumn100 inputExternal = input.ExternalMetadataColumnCollection.New();
                     if (existingField.ContainsKey(field.InternalName))
                         inputExternal.Name = existingField[field.InternalName];
-                    else if (!dupes.Contains(field.InternalName))
+                    else if (!dupes.Contains(field.Title))
                         inputExternal.Name = field.Title;
                     else
-                        inputExternal.Name = field.InternalName + " (" + field.InternalName + ")";
+                        inputExternal.Name = field.Title + " (" + field.InternalName + ")";
                     inputExternal.Description = field.InternalName;
 
                     inputExternal.Length = 0;
@@ -501,7 +503,7 @@ namespace SharepointOnlineDestination
                     IDTSCustomProperty100 idCol = inputExternal.CustomPropertyCollection.New();
                     idCol.Name = "Id";
                     idCol.Description = "SharePoint ID";
-                    idCol.Value = field.Title;
+                    idCol.Value = field.InternalName;
 
                     // we need to be able to map the Id to the input column, so create a custom property that has this external column's ID
                     // then we can look the input column up and set its ExternalMetadataColumnID

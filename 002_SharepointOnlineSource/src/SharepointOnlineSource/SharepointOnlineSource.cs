@@ -270,15 +270,15 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
                     // map datatypes
                     IDTSExternalMetadataColumn100 column = output.ExternalMetadataColumnCollection.New();
 
-                    if(existingColumnData.ContainsKey(row.Title) || existingColumnData.ContainsKey(row.EntityPropertyName))
+                    if(existingColumnData.ContainsKey(row.InternalName) || existingColumnData.ContainsKey(row.EntityPropertyName))
                     {
                         if (row.ReadOnlyField)
                         {
-                            column.Name = row.EntityPropertyName;
+                            column.Name = existingColumnData[row.EntityPropertyName];
                         }
                         else
                         {
-                            column.Name = row.Title;
+                            column.Name = existingColumnData[row.InternalName];
                         }
                     }
                     else if(!groupedColms.Contains(row.Title))
@@ -287,7 +287,7 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
                     }
                     else
                     {
-                        column.Name = row.Title + " (" + row.Title + ")";
+                        column.Name = row.Title + " (" + row.InternalName + ")";
                     }
 
                     if (row.ReadOnlyField)
@@ -339,7 +339,7 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
                     }
                     else
                     {
-                        property.Value = row.Title;
+                        property.Value = row.InternalName;
                     }
 
                     // create (internal) output column of same type
@@ -438,14 +438,14 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
             {
             // Add a row to the output.
                 buffer.AddRow();
-                ctr = 0;
                 // Now figure out what column maps where and insert the values from the dataset.
                 foreach (IDTSOutputColumn100 coll in output.OutputColumnCollection)
                 {
-
+                    // the buffer column from the lookup built in PreExecute, and the field of the column's Id
+                    ctr = _bufferLookup[(string)coll.CustomPropertyCollection["Id"].Value];
                     try
                     {
-                        var field = fieldslist.Where(f => f.Title == coll.Name).ToList();
+                        var field = fieldslist.Where(f => (f.ReadOnlyField ? f.EntityPropertyName : f.InternalName) == (string)coll.CustomPropertyCollection["Id"].Value).ToList();
 
                         if (item[field[0].InternalName] != "")
                         {

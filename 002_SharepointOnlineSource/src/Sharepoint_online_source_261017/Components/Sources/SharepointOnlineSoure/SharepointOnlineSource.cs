@@ -200,15 +200,15 @@ namespace SharepointOnlineSource
                 {
                     Microsoft.SqlServer.Dts.Pipeline.Wrapper.IDTSExternalMetadataColumn100 element = output.ExternalMetadataColumnCollection.New();
 
-                    if (existingColumnData.ContainsKey(fiel.Title) || existingColumnData.ContainsKey(fiel.EntityPropertyName))
+                    if (existingColumnData.ContainsKey(fiel.InternalName) || existingColumnData.ContainsKey(fiel.EntityPropertyName))
                     {
                         if (fiel.ReadOnlyField)
                         {
-                            element.Name = fiel.EntityPropertyName;
+                            element.Name = existingColumnData[fiel.EntityPropertyName];
                         }
                         else
                         {
-                             element.Name = fiel.Title;
+                             element.Name = existingColumnData[fiel.InternalName];
                         }
                     }
                     else if (!groupLookup.Contains(fiel.Title))
@@ -217,7 +217,7 @@ namespace SharepointOnlineSource
                     }
                     else
                     {
-                         element.Name = fiel.Title+" ("+fiel.Title+")";
+                         element.Name = fiel.Title+" ("+fiel.InternalName+")";
                     }
 
                     if (fiel.ReadOnlyField)
@@ -267,7 +267,7 @@ namespace SharepointOnlineSource
                     }
                     else
                     {
-                        metal.Value = fiel.Title;
+                        metal.Value = fiel.InternalName;
                     }
 
                     IDTSOutputColumn100 col = output.OutputColumnCollection.New();
@@ -338,10 +338,12 @@ namespace SharepointOnlineSource
                 var i = 0;
                 foreach (IDTSOutputColumn100 coll in output.OutputColumnCollection)
                 {
+                    // the buffer column from the lookup built in PreExecute, and the field of the column's Id
+                    i = _bufferLookup[(string)coll.CustomPropertyCollection["Id"].Value];
                     try
                     {
 
-                        List<Field> accessiblecolumn = accessiblecolumns.Where(f => f.Title == coll.Name).ToList();
+                        List<Field> accessiblecolumn = accessiblecolumns.Where(f => (f.ReadOnlyField ? f.EntityPropertyName : f.InternalName) == (string)coll.CustomPropertyCollection["Id"].Value).ToList();
                         if (listItem[accessiblecolumn[0].InternalName] != "")
                         {
                             if (listItem[accessiblecolumn[0].InternalName].GetType().ToString() == "Microsoft.SharePoint.Client.FieldUserValue[]")
