@@ -17,6 +17,7 @@ namespace SharepointOnline.Tests
         protected const string MeetingsSite = "{ \"Users\": [], \"Lists\": [ { \"Title\": \"Meetings\", \"Fields\": [ { \"InternalName\": \"ID\", \"Title\": \"ID\", \"TypeAsString\": \"Counter\", \"ReadOnlyField\": true }, "
             + "{ \"InternalName\": \"Note\", \"Title\": \"Note\", \"TypeAsString\": \"Text\" }, { \"InternalName\": \"Note0\", \"Title\": \"Note\", \"TypeAsString\": \"Note\" } ], "
             + "\"Items\": [ { \"ID\": 1, \"Note\": \"first\", \"Note0\": \"second\" } ] } ] }";
+
         protected readonly string folder = Directory.CreateTempSubdirectory().FullName;
 
         protected SiteTest()
