@@ -122,11 +122,11 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
     var fs = fstlist.Fields;
     if (includehidden.ToUpper() == "NO")
     {
-        cont.Load(fs, fields => fields.Where(field => !(field.Hidden || field.ReadOnlyField || field.Group == "_Hidden" || (int)field.FieldTypeKind == 19) || field.InternalName == "ID"));
+        cont.Load(fs, fields => fields.Where(field => !(field.Hidden || field.ReadOnlyField || field.Group == "_Hidden" || field.FieldTypeKind == FieldType.Attachments) || field.InternalName == "ID"));
     }
     else
     {
-        cont.Load(fs, fields => fields.Where(field => !(field.Hidden || field.Group == "_Hidden" || (int)field.FieldTypeKind == 19)));
+        cont.Load(fs, fields => fields.Where(field => !(field.Hidden || field.Group == "_Hidden" || field.FieldTypeKind == FieldType.Attachments)));
     }
     fstlist.GetRelatedFields();
     cont.ExecuteQuery();
@@ -242,12 +242,11 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
             if ((ComponentMetaData.CustomPropertyCollection[0].Value != null)
                 && (ComponentMetaData.CustomPropertyCollection[3].Value != null))
             {
-                IDTSOutput100 output1 = output;
                 var serverURL = (string)ComponentMetaData.CustomPropertyCollection[0].Value;
                 var listname = (string)ComponentMetaData.CustomPropertyCollection[3].Value;
 
                 // create the metadata columns
-                CreateExternalMetaDataColumns(output1, serverURL, listname,strs);
+                CreateExternalMetaDataColumns(output, serverURL, listname,strs);
             }
 
 
@@ -343,7 +342,7 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
                     }
 
                     // create (internal) output column of same type
-                    IDTSOutputColumn100 col = (IDTSOutputColumn100)output.OutputColumnCollection.New();
+                    IDTSOutputColumn100 col = output.OutputColumnCollection.New();
                     col.Name = column.Name;
                     col.Description = column.Description;
                     col.ExternalMetadataColumnID = column.ID;
