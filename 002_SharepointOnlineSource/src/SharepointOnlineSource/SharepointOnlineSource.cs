@@ -103,24 +103,24 @@ namespace SharepointOnlineSource
 public void getconnection(string server,string username,string password)
 {
     cont = new ClientContext(server);
-    SecureString psssw = new SecureString();
+    SecureString securePassword = new SecureString();
     foreach(char chr in password.ToCharArray())
     {
-        psssw.AppendChar(chr);
+        securePassword.AppendChar(chr);
     }
-    cont.Credentials = new SharePointOnlineCredentials(username, psssw);
+    cont.Credentials = new SharePointOnlineCredentials(username, securePassword);
   }
 
 public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server,string username,string password,string listname)
 {
-    string includehidden = ComponentMetaData.CustomPropertyCollection[4].Value;
+    string includeReadOnly = ComponentMetaData.CustomPropertyCollection[4].Value;
     getconnection(server,username,password);
     Web web = cont.Web;
     cont.Load(web);
     cont.ExecuteQuery();
-    var fstlist = web.Lists.GetByTitle(listname);
-    var fs = fstlist.Fields;
-    if (includehidden.ToUpper() == "NO")
+    var list = web.Lists.GetByTitle(listname);
+    var fs = list.Fields;
+    if (includeReadOnly.ToUpper() == "NO")
     {
         cont.Load(fs, fields => fields.Where(field => !(field.Hidden || field.ReadOnlyField || field.Group == "_Hidden" || field.FieldTypeKind == FieldType.Attachments) || field.InternalName == "ID"));
     }
@@ -128,7 +128,7 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
     {
         cont.Load(fs, fields => fields.Where(field => !(field.Hidden || field.Group == "_Hidden" || field.FieldTypeKind == FieldType.Attachments)));
     }
-    fstlist.GetRelatedFields();
+    list.GetRelatedFields();
     cont.ExecuteQuery();
     return fs.ToList();
 }
@@ -143,7 +143,7 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
             string user = ComponentMetaData.CustomPropertyCollection[1].Value;
             string password = ComponentMetaData.CustomPropertyCollection[2].Value;
             string listname = ComponentMetaData.CustomPropertyCollection[3].Value;
-            string includehidden = ComponentMetaData.CustomPropertyCollection[4].Value;
+            string includeReadOnly = ComponentMetaData.CustomPropertyCollection[4].Value;
             string[] serverarr = server.Split('.');
             string[] usernamearr = user.Split('@');
             if (serverarr.Length < 3 || serverarr[0].Equals("") || !serverarr[1].ToLower().Equals("sharepoint") || !serverarr[2].ToLower().Contains("com"))
@@ -162,7 +162,7 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
             {
                 returnVal = DTSValidationStatus.VS_ISBROKEN;
             }
-            else if (includehidden.ToUpper() != "NO" && includehidden.ToUpper() != "YES")
+            else if (includeReadOnly.ToUpper() != "NO" && includeReadOnly.ToUpper() != "YES")
             {
                 returnVal = DTSValidationStatus.VS_ISBROKEN;
             }
@@ -235,7 +235,7 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
             base.ReinitializeMetaData();
         }
 
-        private void LoadDataSourceInformation(IDTSOutput100 output, Dictionary<string, string> strs)
+        private void LoadDataSourceInformation(IDTSOutput100 output, Dictionary<string, string> existingColumnData)
         {
             // connect serverURL,user,password and listname from custom properties
 
@@ -246,7 +246,7 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
                 var listname = (string)ComponentMetaData.CustomPropertyCollection[3].Value;
 
                 // create the metadata columns
-                CreateExternalMetaDataColumns(output, serverURL, listname,strs);
+                CreateExternalMetaDataColumns(output, serverURL, listname,existingColumnData);
             }
 
 
@@ -264,58 +264,58 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
                     where g.Count() > 1
                     select g.Key;
 
-                foreach (Microsoft.SharePoint.Client.Field row in fieldslist)
+                foreach (Microsoft.SharePoint.Client.Field field in fieldslist)
                 {
                     // map datatypes
                     IDTSExternalMetadataColumn100 column = output.ExternalMetadataColumnCollection.New();
 
-                    if(existingColumnData.ContainsKey(row.InternalName) || existingColumnData.ContainsKey(row.EntityPropertyName))
+                    if(existingColumnData.ContainsKey(field.InternalName) || existingColumnData.ContainsKey(field.EntityPropertyName))
                     {
-                        if (row.ReadOnlyField)
+                        if (field.ReadOnlyField)
                         {
-                            column.Name = existingColumnData[row.EntityPropertyName];
+                            column.Name = existingColumnData[field.EntityPropertyName];
                         }
                         else
                         {
-                            column.Name = existingColumnData[row.InternalName];
+                            column.Name = existingColumnData[field.InternalName];
                         }
                     }
-                    else if(!groupedColms.Contains(row.Title))
+                    else if(!groupedColms.Contains(field.Title))
                     {
-                        column.Name = row.Title;
+                        column.Name = field.Title;
                     }
                     else
                     {
-                        column.Name = row.Title + " (" + row.InternalName + ")";
+                        column.Name = field.Title + " (" + field.InternalName + ")";
                     }
 
-                    if (row.ReadOnlyField)
+                    if (field.ReadOnlyField)
                     {
-                        column.Description = row.EntityPropertyName;
+                        column.Description = field.EntityPropertyName;
                     }
                     else
                     {
-                        column.Description = row.Title;
+                        column.Description = field.Title;
                     }
                     column.Length = 0;
                     column.Precision = 0;
                     column.Scale = 0;
 
-                    if ("Boolean|AllDayEvent|Attachments|CrossProjectLink|Recurrence".Contains(row.FieldTypeKind.ToString()))
+                    if ("Boolean|AllDayEvent|Attachments|CrossProjectLink|Recurrence".Contains(field.FieldTypeKind.ToString()))
                     {
                         column.DataType = Microsoft.SqlServer.Dts.Runtime.Wrapper.DataType.DT_BOOL;
-                    }else if (row.FieldTypeKind.ToString() == "DateTime")
+                    }else if (field.FieldTypeKind.ToString() == "DateTime")
                     {
                         column.DataType = Microsoft.SqlServer.Dts.Runtime.Wrapper.DataType.DT_DBTIMESTAMP;
                     }
-                    else if("Number|Currency".Contains(row.FieldTypeKind.ToString()))
+                    else if("Number|Currency".Contains(field.FieldTypeKind.ToString()))
                     {
                         column.DataType = Microsoft.SqlServer.Dts.Runtime.Wrapper.DataType.DT_R8;
-                    } else if("Counter|Integer".Contains(row.FieldTypeKind.ToString()))
+                    } else if("Counter|Integer".Contains(field.FieldTypeKind.ToString()))
                     {
                         column.DataType = Microsoft.SqlServer.Dts.Runtime.Wrapper.DataType.DT_I4;
                     }
-                    else if("Guid".Contains(row.FieldTypeKind.ToString()))
+                    else if("Guid".Contains(field.FieldTypeKind.ToString()))
                     {
                         column.DataType = Microsoft.SqlServer.Dts.Runtime.Wrapper.DataType.DT_GUID;
                     }
@@ -330,15 +330,15 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
                     // save the data type in the column custom properties
                     IDTSCustomProperty100 property = column.CustomPropertyCollection.New();
                     property.Name = @"Id";
-                    property.Description = row.EntityPropertyName;
+                    property.Description = field.EntityPropertyName;
 
-                    if (row.ReadOnlyField)
+                    if (field.ReadOnlyField)
                     {
-                        property.Value = row.EntityPropertyName;
+                        property.Value = field.EntityPropertyName;
                     }
                     else
                     {
-                        property.Value = row.InternalName;
+                        property.Value = field.InternalName;
                     }
 
                     // create (internal) output column of same type
@@ -426,9 +426,9 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
             web = cont.Web;
             cont.Load(web);
             cont.ExecuteQuery();
-            var fstlist = web.Lists.GetByTitle(listname);
+            var list = web.Lists.GetByTitle(listname);
             var camlquery = CamlQuery.CreateAllItemsQuery();
-            var items = fstlist.GetItems(camlquery);
+            var items = list.GetItems(camlquery);
             cont.Load(items);
             cont.ExecuteQuery();
             // Loop through each item and add output row
@@ -450,52 +450,52 @@ public List<Microsoft.SharePoint.Client.Field>getaccessiblecolumns(string server
                         {
                             if (item[field[0].InternalName].GetType().ToString() == "Microsoft.SharePoint.Client.FieldUserValue[]")
                             {
-                                FieldUserValue[] userfilds = (FieldUserValue[])item[field[0].InternalName];
-                                string str2 = "";
-                                foreach (FieldUserValue fd in userfilds)
+                                FieldUserValue[] users = (FieldUserValue[])item[field[0].InternalName];
+                                string joined = "";
+                                foreach (FieldUserValue user in users)
                                 {
-                                    if (str2 != "")
+                                    if (joined != "")
                                     {
-                                        str2 = str2 + "|" + fd.LookupValue + ":" + fd.LookupId;
+                                        joined = joined + "|" + user.LookupValue + ":" + user.LookupId;
                                     }
                                     else
                                     {
-                                        str2 = fd.LookupValue + ":" + fd.LookupId;
+                                        joined = user.LookupValue + ":" + user.LookupId;
                                     }
                                 }
-                                buffer[ctr] = str2;
+                                buffer[ctr] = joined;
 
                             }
                             else if (item[field[0].InternalName].GetType().ToString() == "Microsoft.SharePoint.Client.FieldUserValue")
                             {
-                                FieldUserValue userfilds = (FieldUserValue)item[field[0].InternalName];
-                                buffer[ctr] = userfilds.LookupValue + ":" + userfilds.LookupId;
+                                FieldUserValue user = (FieldUserValue)item[field[0].InternalName];
+                                buffer[ctr] = user.LookupValue + ":" + user.LookupId;
                             }
                             else if (item[field[0].InternalName].GetType().ToString() == "Microsoft.SharePoint.Client.FieldUrlValue")
                             {
-                                FieldUrlValue userfilds = (FieldUrlValue)item[field[0].InternalName];
-                                buffer[ctr] = userfilds.Url + ":D:" + userfilds.Description;
+                                FieldUrlValue url = (FieldUrlValue)item[field[0].InternalName];
+                                buffer[ctr] = url.Url + ":D:" + url.Description;
                             }
                             else if (item[field[0].InternalName].GetType().ToString() == "Microsoft.SharePoint.Client.FieldLookupValue")
                             {
-                                FieldLookupValue userfilds = (FieldLookupValue)item[field[0].InternalName];
-                                buffer[ctr] = userfilds.LookupValue + ":" + userfilds.LookupId;
+                                FieldLookupValue lookup = (FieldLookupValue)item[field[0].InternalName];
+                                buffer[ctr] = lookup.LookupValue + ":" + lookup.LookupId;
                             }
                             else if (item[field[0].InternalName].GetType().ToString() == "System.String[]")
                             {
-                                string mystr = "";
-                                foreach (string chdata in (string[])item[field[0].InternalName])
+                                string joined = "";
+                                foreach (string choice in (string[])item[field[0].InternalName])
                                 {
-                                    if (mystr != "")
+                                    if (joined != "")
                                     {
-                                        mystr = mystr + "|" + chdata;
+                                        joined = joined + "|" + choice;
                                     }
                                     else
                                     {
-                                        mystr = chdata;
+                                        joined = choice;
                                     }
                                 }
-                                buffer[ctr] = mystr;
+                                buffer[ctr] = joined;
                             }else 
                             {
                                 buffer[ctr] = item[field[0].InternalName];
