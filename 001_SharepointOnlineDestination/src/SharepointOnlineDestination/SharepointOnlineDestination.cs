@@ -20,7 +20,7 @@ namespace SharepointOnlineDestination
         #region global declaration
         int[] cols;
         string[] colname;
-        public Microsoft.SharePoint.Client.List sstest { get; set; }
+        public Microsoft.SharePoint.Client.List sharepointList { get; set; }
         ClientContext cont;
         Web web;
         public Dictionary<string, string> _existingColumnData { get; set; }
@@ -35,8 +35,7 @@ namespace SharepointOnlineDestination
         #region getconnection
         public void getconnection(string server, string username, string password)
         {
-            string url = server;
-            cont = new ClientContext(url);
+            cont = new ClientContext(server);
             SecureString securePassword = new System.Security.SecureString();
 
             foreach (char c in password.ToCharArray())
@@ -56,17 +55,16 @@ namespace SharepointOnlineDestination
             Web web = cont.Web;
             cont.Load(web);
             cont.ExecuteQuery();
-            sstest = web.Lists.GetByTitle(listname);
-            FieldCollection list = sstest.Fields;
-            cont.Load(list, fields => fields.Where(
+            sharepointList = web.Lists.GetByTitle(listname);
+            FieldCollection listfields = sharepointList.Fields;
+            cont.Load(listfields, fields => fields.Where(
                             field => !(field.Hidden || field.ReadOnlyField || field.Group == "_Hidden"
                             || field.FieldTypeKind == FieldType.Attachments) || field.InternalName == "ID"
                     ));
 
-            sstest.GetRelatedFields();
+            sharepointList.GetRelatedFields();
             cont.ExecuteQuery();
-            var desiredFields = list.ToList();
-            return desiredFields;
+            return listfields.ToList();
         }
         #endregion
 
@@ -77,17 +75,17 @@ namespace SharepointOnlineDestination
             Web web = cont.Web;
             cont.Load(web);
             cont.ExecuteQuery();
-            sstest = web.Lists.GetByTitle(listname);
-            FieldCollection list = sstest.Fields;
-            cont.Load(list, fields => fields.Where(
+            sharepointList = web.Lists.GetByTitle(listname);
+            FieldCollection listfields = sharepointList.Fields;
+            cont.Load(listfields, fields => fields.Where(
                             field => !(field.Hidden || field.ReadOnlyField || field.Group == "_Hidden"
                             || field.FieldTypeKind == FieldType.Attachments) || field.InternalName == "ID"
                     ));
 
-            sstest.GetRelatedFields();
+            sharepointList.GetRelatedFields();
             cont.ExecuteQuery();
 
-            return sstest;
+            return sharepointList;
         }
         #endregion
 
@@ -293,18 +291,18 @@ namespace SharepointOnlineDestination
 
                 #region using external mata data to map inputs
                 //order input column by LineageID
-                var orderedits = from column in ComponentMetaData.InputCollection[0].InputColumnCollection.Cast<IDTSInputColumn100>()
+                var orderedInputs = from column in ComponentMetaData.InputCollection[0].InputColumnCollection.Cast<IDTSInputColumn100>()
                                  orderby column.LineageID
                                  select column;
 
                 //order external input column by ID
-                var orderedex = from column in ComponentMetaData.InputCollection[0].ExternalMetadataColumnCollection.Cast<IDTSExternalMetadataColumn100>()
+                var orderedExternalInputs = from column in ComponentMetaData.InputCollection[0].ExternalMetadataColumnCollection.Cast<IDTSExternalMetadataColumn100>()
                                 orderby column.ID
                                 select column;
 
-                var inputs = orderedits.ToList();
+                var inputs = orderedInputs.ToList();
 
-                var exinputs = orderedex.ToList();
+                var exinputs = orderedExternalInputs.ToList();
 
                 var tempid = 0;
 
@@ -322,9 +320,7 @@ namespace SharepointOnlineDestination
                         {
                             if (exinputs.Single(column => column.ID == inputs[col].ExternalMetadataColumnID).Description.ToUpper() == "ID")
                             {
-                                var aid = 0;
-                                int.TryParse(buffer[bufferCol].ToString(), out aid);
-                                tempid = aid;
+                                int.TryParse(buffer[bufferCol].ToString(), out tempid);
                             }
                             else if (operationType.ToUpper() == "DELETE")
                             {
@@ -343,13 +339,13 @@ namespace SharepointOnlineDestination
                             }
                             else if (lst.Fields.Where(field => field.InternalName == (exinputs.Single(column => column.ID == inputs[col].ExternalMetadataColumnID).Description)).Single().TypeAsString.ToUpper() == "URL")
                             {
-                                var userString = buffer[bufferCol].ToString().Split(new string[] { ":D:" }, StringSplitOptions.RemoveEmptyEntries);
+                                var urlString = buffer[bufferCol].ToString().Split(new string[] { ":D:" }, StringSplitOptions.RemoveEmptyEntries);
 
                                 var urlobj = new FieldUrlValue();
 
-                                urlobj.Url = userString[0];
+                                urlobj.Url = urlString[0];
 
-                                urlobj.Description = userString.Length > 1 ? userString[1] : null;
+                                urlobj.Description = urlString.Length > 1 ? urlString[1] : null;
 
                                 newItem[exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description] = urlobj;
                             }
@@ -426,20 +422,20 @@ namespace SharepointOnlineDestination
         private void LoadDataSourceInformation(Dictionary<string, string> existingColumnData)
         {
 
-            string sharepoitServer = ComponentMetaData.CustomPropertyCollection[0].Value;
-            string sharepoitUser = ComponentMetaData.CustomPropertyCollection[1].Value;
-            string sharepoitUserPassword = ComponentMetaData.CustomPropertyCollection[2].Value;
-            string sharepoitListName = ComponentMetaData.CustomPropertyCollection[3].Value;
+            string sharepointServer = ComponentMetaData.CustomPropertyCollection[0].Value;
+            string sharepointUser = ComponentMetaData.CustomPropertyCollection[1].Value;
+            string sharepointUserPassword = ComponentMetaData.CustomPropertyCollection[2].Value;
+            string sharepointListName = ComponentMetaData.CustomPropertyCollection[3].Value;
 
             // Getting input.
             if (ComponentMetaData.InputCollection.Count == 1)
             {
                 IDTSInput100 input = ComponentMetaData.InputCollection[0];
 
-                if (sharepoitServer != null && sharepoitListName != null)
+                if (sharepointServer != null && sharepointListName != null)
                 {
                     // create external metadata columns.
-                    CreateExternalMetaDataColumns(input, sharepoitServer, sharepoitUser, sharepoitUserPassword, sharepoitListName, existingColumnData);
+                    CreateExternalMetaDataColumns(input, sharepointServer, sharepointUser, sharepointUserPassword, sharepointListName, existingColumnData);
 
                 }
             }
