@@ -31,10 +31,10 @@ namespace SharepointOnlineDestination
 
             cont.Load(oWebsite);
             cont.ExecuteQuery();
-            sstest = oWebsite.Lists.GetByTitle(listname);
-            Microsoft.SharePoint.Client.FieldCollection listfields = sstest.Fields;
+            sharepointList = oWebsite.Lists.GetByTitle(listname);
+            Microsoft.SharePoint.Client.FieldCollection listfields = sharepointList.Fields;
             cont.Load(listfields, fields => fields.Where(field => !(field.Hidden || field.ReadOnlyField || field.Group == "_Hidden" || field.FieldTypeKind == FieldType.Computed) || field.InternalName == "ID"));
-            sstest.GetRelatedFields();
+            sharepointList.GetRelatedFields();
             cont.ExecuteQuery();
 
             return listfields.ToList();
@@ -46,12 +46,12 @@ namespace SharepointOnlineDestination
 
             cont.Load(oWebsite);
             cont.ExecuteQuery();
-            sstest = oWebsite.Lists.GetByTitle(listname);
-            Microsoft.SharePoint.Client.FieldCollection listfields = sstest.Fields;
+            sharepointList = oWebsite.Lists.GetByTitle(listname);
+            Microsoft.SharePoint.Client.FieldCollection listfields = sharepointList.Fields;
             cont.Load(listfields, fields => fields.Where(field => !(field.Hidden || field.ReadOnlyField || field.Group == "_Hidden" || field.FieldTypeKind == FieldType.Computed) || field.InternalName == "ID"));
-            sstest.GetRelatedFields();
+            sharepointList.GetRelatedFields();
             cont.ExecuteQuery();
-            return sstest;
+            return sharepointList;
         }
         public override void ProvideComponentProperties()
         {
@@ -68,11 +68,11 @@ namespace SharepointOnlineDestination
             ComponentMetaData.ContactInfo = "support@vendor.example";
 
             //Assign Custom Poperties
-            IDTSCustomProperty100 customerver = ComponentMetaData.CustomPropertyCollection.New();
-            customerver.Name = "Server";
-            customerver.ExpressionType = DTSCustomPropertyExpressionType.CPET_NOTIFY;
-            customerver.Description = "name of sharepoimnt server <mysite>.sharepoint.com";
-            customerver.Value = "https://<mysite>@sharepoint.com";
+            IDTSCustomProperty100 serverURL = ComponentMetaData.CustomPropertyCollection.New();
+            serverURL.Name = "Server";
+            serverURL.ExpressionType = DTSCustomPropertyExpressionType.CPET_NOTIFY;
+            serverURL.Description = "name of sharepoimnt server <mysite>.sharepoint.com";
+            serverURL.Value = "https://<mysite>@sharepoint.com";
 
             IDTSCustomProperty100 user = ComponentMetaData.CustomPropertyCollection.New();
             user.Name = "User";
@@ -93,11 +93,11 @@ namespace SharepointOnlineDestination
             listname.Description = "Name of HSraepoint list we need to fetch";
             listname.Value = "<List>";
 
-            IDTSCustomProperty100 opearionType = ComponentMetaData.CustomPropertyCollection.New();
-            opearionType.Name = "OperationType";
-            opearionType.ExpressionType = DTSCustomPropertyExpressionType.CPET_NOTIFY;
-            opearionType.Description = "Insert-Update || Delete";
-            opearionType.Value = "Insert-Update || Delete";
+            IDTSCustomProperty100 operationType = ComponentMetaData.CustomPropertyCollection.New();
+            operationType.Name = "OperationType";
+            operationType.ExpressionType = DTSCustomPropertyExpressionType.CPET_NOTIFY;
+            operationType.Description = "Insert-Update || Delete";
+            operationType.Value = "Insert-Update || Delete";
 
         }
 
@@ -111,11 +111,11 @@ namespace SharepointOnlineDestination
             string temp_username = ComponentMetaData.CustomPropertyCollection[1].Value;
             string PASS = ComponentMetaData.CustomPropertyCollection[2].Value;
             string listname = ComponentMetaData.CustomPropertyCollection[3].Value;
-            string[] secn = server_name.Split('.');
-            string[] seusr = temp_username.Split('@');
-            if (secn.Length < 3 || secn[0].Equals("") || secn[1].Equals("") || secn[2].Equals(""))
+            string[] serversplit = server_name.Split('.');
+            string[] usernsplit = temp_username.Split('@');
+            if (serversplit.Length < 3 || serversplit[0].Equals("") || serversplit[1].Equals("") || serversplit[2].Equals(""))
                 results = DTSValidationStatus.VS_ISBROKEN;
-            else if (seusr.Length != 2 || seusr[0].Equals(""))
+            else if (usernsplit.Length != 2 || usernsplit[0].Equals(""))
                 results = DTSValidationStatus.VS_ISBROKEN;
             else if (PASS.Equals(""))
                 results = DTSValidationStatus.VS_ISBROKEN;
@@ -224,9 +224,7 @@ namespace SharepointOnlineDestination
 
                             if (exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description.ToUpper() == "ID")
                             {
-                                int temparr = 0;
-                                Int32.TryParse(buffer[bufferCol].ToString(), out temparr);
-                                tempid = temparr;
+                                Int32.TryParse(buffer[bufferCol].ToString(), out tempid);
                             }
                             else if (opType.ToUpper() != "DELETE")
                             {
@@ -235,8 +233,8 @@ namespace SharepointOnlineDestination
                             if (sList.Fields.Where(field => field.InternalName == exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description).Single().TypeAsString == "User"
                                 || sList.Fields.Where(field => field.InternalName == exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description).Single().TypeAsString == "UserMulti")
                             {
-                                string[] usatgin = buffer[bufferCol].ToString().Split(':');
-                                ownr = cont.Web.EnsureUser(usatgin[0]);
+                                string[] userString = buffer[bufferCol].ToString().Split(':');
+                                ownr = cont.Web.EnsureUser(userString[0]);
                                 oListItem[exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description] = ownr;
                             }
                             else if (sList.Fields.Where(field => field.InternalName == exinputs.Where(column => column.ID == inputs[col].ExternalMetadataColumnID).Single().Description).Single().TypeAsString.ToUpper() == "URL")
