@@ -72,9 +72,9 @@ namespace SharepointOnlineSource
             var web = cont.Web;
             cont.Load(web);
             cont.ExecuteQuery();
-            var listd = web.Lists.GetByTitle(listname);
+            var list = web.Lists.GetByTitle(listname);
             FieldCollection fields;            
-            fields = listd.Fields;
+            fields = list.Fields;
             if(readonlycolumns.ToUpper() == "NO"){
                 cont.Load(fields, fc => fc
                     .Where(field => !(field.Hidden || field.ReadOnlyField || field.Group == "_Hidden" || field.FieldTypeKind == FieldType.Attachments) || field.InternalName=="ID"));
@@ -83,7 +83,7 @@ namespace SharepointOnlineSource
                  cont.Load(fields, fc => fc
                     .Where(field => !(field.Hidden || field.Group == "_Hidden" || field.FieldTypeKind == FieldType.Attachments)));
             }
-                listd.GetRelatedFields();
+                list.GetRelatedFields();
            cont.ExecuteQuery();
             return fields.ToList();
         }
@@ -169,7 +169,7 @@ namespace SharepointOnlineSource
             base.ReinitializeMetaData();
         }
 
-        private void LoadDataSourceInformation(IDTSOutput100 output, Dictionary<string, string> strs)
+        private void LoadDataSourceInformation(IDTSOutput100 output, Dictionary<string, string> existingColumnData)
         {
             string server = ComponentMetaData.CustomPropertyCollection[0].Value;
             string list = ComponentMetaData.CustomPropertyCollection[3].Value;
@@ -177,9 +177,7 @@ namespace SharepointOnlineSource
             
             if (server != null && list != null)
             {
-                var serve = (string)ComponentMetaData.CustomPropertyCollection[0].Value;
-                var listna = (string)ComponentMetaData.CustomPropertyCollection[3].Value;
-                CreateExternalMetaDataColumns(output, serve, listna, strs);
+                CreateExternalMetaDataColumns(output, server, list, existingColumnData);
             }
         }
 
